@@ -12,7 +12,7 @@ namespace galvozo
         private void SerializeStructProperty(object obj, Type t, string propertyName, bool last)
         {
 
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
 
             PropertyInfo prop = t.GetProperty(propertyName);
             string propertyType = prop.PropertyType.Name;
@@ -26,7 +26,7 @@ namespace galvozo
 
         private void SerializeList(object obj, Type t, string propertyName, bool last)
         {
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             PropertyInfo prop = t.GetProperty(propertyName);
             string propertyType = prop.PropertyType.Name;
             if (propertyType.Contains("List")) {
@@ -48,7 +48,7 @@ namespace galvozo
         private void SerializeStruct(object obj, Type t)
         {
             PropertyInfo[] props = t.GetProperties();
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             for (int i = 0; i < props.Length; i++) {
                 var type = props[i].PropertyType.Name;
                 if (props[i].Name.Contains("BIOSVersion"))
@@ -86,7 +86,7 @@ namespace galvozo
         {
             if (!b.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"BiosInfo\":{\"");
             for (int i = 0; i < b.BiosInfoList.Count; i++) {
                 Console.Write("BIOSVersion\":\"{");
@@ -105,7 +105,7 @@ namespace galvozo
         {
             if (!m.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"MachineInfo\":");
             for (int i = 0; i < m.MachineInfoList.Count; i++) {
                 using (var ms = new MemoryStream()) {
@@ -126,7 +126,7 @@ namespace galvozo
         {
             if (!o.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"OsInfo\":");
             for (int i = 0; i < o.OsInfoList.Count; i++) {
                 using (var ms = new MemoryStream()) {
@@ -147,7 +147,7 @@ namespace galvozo
         {
             if (!c.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"CpuInfo\":{\"CpuList\":[");
             for (int i = 0; i < c.CpuInfoList.Count; i++) {
                 using (var ms = new MemoryStream()) {
@@ -170,7 +170,7 @@ namespace galvozo
         {
             if (!n.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"NetInfo\":{\"NicList\":["); 
             for (int i = 0; i < n.NetInfoList.Count; i++) {
                 for (int j = 0; j < n.NetInfoList[i].Nic.Count; j++) {
@@ -205,7 +205,7 @@ namespace galvozo
         {
             if (!d.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"DiskInfo\":{\"DiskList\":[");
             for (int i = 0; i < d.DiskInfoList.Count; i++) {
                 using (var ms = new MemoryStream()) {
@@ -229,7 +229,7 @@ namespace galvozo
         {
             if (!a.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"AccountInfo\":{\"AccountList\":[");
             for (int i = 0; i < a.AccountInfoList.Count; i++) {                                  
                 using (var ms = new MemoryStream()) {
@@ -250,7 +250,7 @@ namespace galvozo
 
         private void SerializeInstalledProductInfo(InstalledProductInfo p) 
         {
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"InstalledProductInfo\":{\"ProductList\":[");
             for (int i = 0; i < p.ProductList.Count; i++) {
                 using (var ms = new MemoryStream()) {
@@ -273,7 +273,7 @@ namespace galvozo
         {
             if (!p.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"PerfInfo\":{\"Data\":[");
             for (int i = 0; i < p.PerInfoList.Count; i++) {
                 Console.Write("{");
@@ -287,12 +287,12 @@ namespace galvozo
             Console.Write("},");
         }
 
-        // PerfMemUsage and PerfProcessUsage
-        private void SerializePerfEx(PerfMemUsage m, PerfProcessUsage p) 
+        // PerfMemUsage, PerfProcessUsage and PerfDiskUsage
+        private void SerializePerfEx(PerfMemUsage m, PerfProcessUsage p, PerfDiskUsage d) 
         {
-            if (!m.Result && !p.Result)
+            if (!m.Result && !p.Result && !d.Result)
                 return;
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"PerfInfoEx\":{");
             if (m.Result) {
                 Console.Write("\"Memory\":{\"MemUsage\":");
@@ -306,7 +306,7 @@ namespace galvozo
                 }
                 Console.Write(",");
                 SerializeStructProperty(m, typeof(PerfMemUsage), "Error", true);
-                if (p.Result)
+                if (p.Result || d.Result)
                     Console.Write("},");
                 else
                     Console.Write("}");
@@ -327,6 +327,27 @@ namespace galvozo
                 }
                 Console.Write("],");
                 SerializeStructProperty(p, typeof(PerfProcessUsage), "Error", true);
+                if (d.Result)
+                    Console.Write("},");
+                else
+                    Console.Write("}");
+            }
+            if (d.Result) {
+                Console.Write("\"Disk\":{\"DiskUsage\":[");
+                for (int i = 0; i < d.PerfDiskUsageList.Count; i++) {
+                    using (var ms = new MemoryStream()) {
+                        var s = new DataContractJsonSerializer(typeof(PerfDiskUsage.PerfDiskUsageStruct));
+                        s.WriteObject(ms, d.PerfDiskUsageList[i]);
+                        ms.Position = 0;
+                        using (var reader = new StreamReader(ms)) {
+                            Console.Write(reader.ReadToEnd());
+                        }
+                    }
+                    if (i != d.PerfDiskUsageList.Count - 1)
+                        Console.Write(",");
+                }
+                Console.Write("],");
+                SerializeStructProperty(d, typeof(PerfDiskUsage), "Error", true);
                 Console.Write("}");
             }
             Console.Write("},");
@@ -334,7 +355,7 @@ namespace galvozo
 
         private void SerializeVolumesInfo(VolumesInfo v)
         {
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"VolumesInfo\":{\"Volumes\":[");
             for (int i = 0; i < v.VolumesInfoList.Count; i++) {
                 Console.Write("{");
@@ -349,9 +370,9 @@ namespace galvozo
         }
 
         public void Serialize(BiosInfo b, MachineInfo m, OsInfo o, CpuInfo c, NetInfo n, DiskInfo d, AccountInfo a,
-            InstalledProductInfo p, PerfInfo perf, PerfMemUsage mem, PerfProcessUsage proc, VolumesInfo v)
+            InstalledProductInfo p, PerfInfo perf, PerfMemUsage mem, PerfProcessUsage proc, PerfDiskUsage disk, VolumesInfo v)
         {
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("{");
             
             SerializeBiosInfo(b);
@@ -363,7 +384,7 @@ namespace galvozo
             SerializeAccountInfo(a);
             SerializeInstalledProductInfo(p);
             SerializePerfInfo(perf);
-            SerializePerfEx(mem, proc);
+            SerializePerfEx(mem, proc, disk);
             SerializeVolumesInfo(v);
             
             Console.Write("}");

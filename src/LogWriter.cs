@@ -8,6 +8,8 @@ public class	LogWriter
 	{
 		if (Environment.OSVersion.Platform == PlatformID.Win32NT)
 			LogFile = Environment.GetEnvironmentVariable("windir") + @"\Temp\galvozo.log"; 
+		else
+			LogFile = System.IO.Path.GetTempPath() + "galvozo.log";
 	}
 
 	public void		LogWrite(string logMessage)

@@ -81,6 +81,7 @@ namespace galvozo
 
                         PerfMemUsage told_mem = perfinfo.getPerfMem(log, use_wmi);
                         PerfProcessUsage told_percent = perfinfo.getPerfProcess(log, use_wmi);
+                        PerfDiskUsage told_disk = use_wmi ? perfinfo.getPerfDisk(log) : new PerfDiskUsage();
 
                         VolumesInfo volumesinfo = new VolumesInfo();
                         volumesinfo.get(log);
@@ -88,7 +89,7 @@ namespace galvozo
 
 			try
 			{
-                js.Serialize(biosinfo, machineinfo, osinfo, cpuinfo, netinfo, diskinfo, accountinfo, productinfo, perfinfo, told_mem, told_percent, volumesinfo);
+                js.Serialize(biosinfo, machineinfo, osinfo, cpuinfo, netinfo, diskinfo, accountinfo, productinfo, perfinfo, told_mem, told_percent, told_disk, volumesinfo);
 
                         }
                         catch (Exception ex)

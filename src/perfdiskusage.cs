@@ -147,7 +147,7 @@ namespace galvozo
             usage.PercentDiskWriteTime = Convert.ToDouble(100 * (new_.PercentDiskWriteTime - old.PercentDiskWriteTime) / time_delta);
             if (Double.IsNaN(usage.PercentDiskWriteTime))
                 usage.PercentDiskWriteTime = 0;
-            usage.PercentFreeSpace = Convert.ToDouble(100 * new_.PercentFreeSpace / new_.PercentFreeSpace_Base);
+            usage.PercentFreeSpace = Convert.ToDouble(100.0 * new_.PercentFreeSpace / new_.PercentFreeSpace_Base);
             if (Double.IsNaN(usage.PercentFreeSpace))
                 usage.PercentFreeSpace = 0;
 

@@ -1,0 +1,100 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace galvozo.Tests
+{
+    // A machine of a test's own: a WMI repository, a registry folder and a temp folder, into which
+    // galvozo.exe runs under mono as the README starts it.
+    sealed class Sandbox
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "galvozo-test-" + Guid.NewGuid().ToString("N"));
+        public string Repository;
+
+        public Sandbox()
+        {
+            Directory.CreateDirectory(Root);
+            Repository = Path.Combine(Root, "wmi.xml");
+        }
+
+        // An instance of a WMI class from name/value pairs; a string[] value is a list property.
+        public static XElement Wmi(string cls, params object[] properties)
+        {
+            var instance = new XElement(cls);
+            for (int i = 0; i < properties.Length; i += 2)
+            {
+                var list = properties[i + 1] as string[];
+                instance.Add(new XElement((string)properties[i], list == null ? properties[i + 1] : list.Select(v => new XElement("string", v))));
+            }
+            return instance;
+        }
+
+        public static XElement Service(string state)
+        {
+            return Wmi("Win32_Service", "Name", "Winmgmt", "State", state);
+        }
+
+        public void Write(params XElement[] instances)
+        {
+            new XElement("wmi", instances).Save(Repository);
+        }
+
+        // Points this test process's WMI stand-in at a repository holding the instances.
+        public static void UseWmi(params XElement[] instances)
+        {
+            var sandbox = new Sandbox();
+            sandbox.Write(instances);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", sandbox.Repository);
+        }
+
+        // Writes a key of Mono's registry emulation: HKLM under MONO_REGISTRY_PATH, HKCU under HOME.
+        public void Key(bool machine, string key, params object[] values)
+        {
+            string store = machine ? Path.Combine(Root, "registry", "LocalMachine") : Path.Combine(Root, ".mono", "registry", "CurrentUser");
+            string folder = Path.Combine(new[] { store }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
+            var xml = new XElement("values");
+            for (int i = 0; i < values.Length; i += 2)
+            {
+                object value = values[i + 1];
+                var list = value as string[];
+                string type = value is int ? "int" : list != null ? "string-array" : "string";
+                xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", type),
+                    list == null ? value : list.Select(v => new XElement("string", v))));
+            }
+            Directory.CreateDirectory(folder);
+            xml.Save(Path.Combine(folder, "values.xml"));
+        }
+
+        public string Log
+        {
+            get { return File.ReadAllText(Path.Combine(Root, "galvozo.log")); }
+        }
+
+        // Runs galvozo.exe; without the command stand-ins on PATH, PerfInfo fails at once.
+        public JObject Start(bool commandStandIns)
+        {
+            string exe = typeof(SystemInfo).Assembly.Location;
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["WMI_REPOSITORY"] = Repository;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            start.EnvironmentVariables["HOME"] = Root;
+            start.EnvironmentVariables["TMPDIR"] = Root;
+            if (!commandStandIns)
+                start.EnvironmentVariables["PATH"] = string.Join(":", start.EnvironmentVariables["PATH"].Split(':')
+                    .Where(folder => !File.Exists(Path.Combine(folder, "cmd.exe"))));
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return JObject.Parse(output);
+            }
+        }
+    }
+}
