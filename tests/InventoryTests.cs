@@ -7,13 +7,6 @@ namespace galvozo.Tests
     // The WMI path of the inventory jobs, each get called as Main calls it.
     public class InventoryTests
     {
-        private static LogWriter Log()
-        {
-            var log = new LogWriter();
-            log.Init();
-            return log;
-        }
-
         [Fact]
         public void A_property_that_wont_convert_is_logged_and_left_zero()
         {
@@ -22,7 +15,7 @@ namespace galvozo.Tests
             long logged = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             var cpu = new CpuInfo();
 
-            cpu.get(Log(), true);
+            cpu.get(Sandbox.OpenLog(), true);
 
             CpuInfo.CpuInfoStruct record = cpu.CpuInfoList.Single();
             Assert.Equal(0, record.MaxClockSpeed);
@@ -45,7 +38,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_NetworkAdapterConfiguration", "IPEnabled", "FALSE", "DHCPEnabled", "TRUE", "InterfaceIndex", "4"));
             var net = new NetInfo();
 
-            net.get(Log(), true);
+            net.get(Sandbox.OpenLog(), true);
 
             NetInfo.NetInfoStruct found = net.NetInfoList.Single();
             Assert.Equal(new[] { "Ethernet:3:7", "WAN Miniport:0:4" }, found.Nic.Select(n => n.Description + ":" + n.Availability + ":" + n.InterfaceIndex));
@@ -68,7 +61,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_DiskDrive", "Model", "HDD", "Size", "1000202273280", "Partitions", "1", "DeviceID", @"\\.\PHYSICALDRIVE1"));
             var disks = new DiskInfo();
 
-            disks.get(Log(), true);
+            disks.get(Sandbox.OpenLog(), true);
 
             Assert.Equal(new[] { @"SSD:512105932800:3:\\.\PHYSICALDRIVE0", @"HDD:1000202273280:1:\\.\PHYSICALDRIVE1" },
                 disks.DiskInfoList.Select(d => d.Model + ":" + d.Size + ":" + d.Partitions + ":" + d.DeviceID));
@@ -83,7 +76,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_UserAccount", "Name", "operator", "LocalAccount", "TRUE", "AccountType", "512"));
             var accounts = new AccountInfo();
 
-            accounts.get(Log(), true);
+            accounts.get(Sandbox.OpenLog(), true);
 
             Assert.Equal(new[] { "Administrator", "operator" }, accounts.AccountInfoList.Select(a => a.Name));
             Assert.All(accounts.AccountInfoList, a => Assert.True(a.LocalAccount));

@@ -68,6 +68,14 @@ namespace galvozo.Tests
             xml.Save(Path.Combine(folder, "values.xml"));
         }
 
+        // The program's own log, as Main opens it.
+        public static LogWriter OpenLog()
+        {
+            var log = new LogWriter();
+            log.Init();
+            return log;
+        }
+
         public string Log
         {
             get { return File.ReadAllText(Path.Combine(Root, "galvozo.log")); }

@@ -13,13 +13,6 @@ namespace galvozo.Tests
     // Usage rates, the diagnostic commands and the volume list, called as Main calls them.
     public class UsageTests
     {
-        private static LogWriter Log()
-        {
-            var log = new LogWriter();
-            log.Init();
-            return log;
-        }
-
         private static XElement Memory(long timestamp, long pageFaults, long available)
         {
             return Sandbox.Wmi("Win32_PerfRawData_PerfOS_Memory", "Timestamp_Sys100NS", timestamp, "PageFaultsPersec", pageFaults,
@@ -41,7 +34,7 @@ namespace galvozo.Tests
             sandbox.Write(Memory(t0, 1000, 100));
             var perfinfo = new PerfInfo();
             var clock = Stopwatch.StartNew();
-            var run = Task.Run(() => (perfinfo.getPerfMem(Log(), true), perfinfo.getPerfProcess(Log(), true)));
+            var run = Task.Run(() => (perfinfo.getPerfMem(Sandbox.OpenLog(), true), perfinfo.getPerfProcess(Sandbox.OpenLog(), true)));
             // Queries come at about 0 s (memory), 5 s (memory, processes) and 10 s (processes).
             await Task.Delay(2500);
             sandbox.Write(Memory(t0 + dt, 1500, 200),
@@ -72,7 +65,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_PerfRawData_PerfDisk_LogicalDisk", "Name", "D:", "FreeMegabytes", "715000", "PercentFreeSpace", "715000", "PercentFreeSpace_Base", "953867"),
                 Sandbox.Wmi("Win32_PerfRawData_PerfDisk_LogicalDisk", "Name", "_Total", "FreeMegabytes", "920210", "PercentFreeSpace", "920210", "PercentFreeSpace_Base", "1441433"));
 
-            PerfDiskUsage usage = new PerfInfo().getPerfDisk(Log());
+            PerfDiskUsage usage = new PerfInfo().getPerfDisk(Sandbox.OpenLog());
 
             Assert.True(usage.Result);
             Assert.Equal(new[] { "C:", "D:" }, usage.PerfDiskUsageList.Select(d => d.Name).OrderBy(n => n));
@@ -88,7 +81,7 @@ namespace galvozo.Tests
             string folder = Path.GetDirectoryName(typeof(PerfInfo).Assembly.Location);
             var perfinfo = new PerfInfo();
 
-            perfinfo.get(Log());
+            perfinfo.get(Sandbox.OpenLog());
 
             Assert.True(perfinfo.Result);
             var expected = new[]
@@ -119,7 +112,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_Volume", "DeviceID", @"\\?\Volume{9b2e}", "FileSystem", "FAT32", "SerialNumber", "255", "Name", @"\\?\Volume{9b2e}\"));
             var volumes = new VolumesInfo();
 
-            volumes.get(Log());
+            volumes.get(Sandbox.OpenLog());
 
             Assert.Equal(new[] { "D470BEAA", "FF" }, volumes.VolumesInfoList.Select(v => v.SerialNumber));
             Assert.Equal(new[] { @"C:\\" }, volumes.VolumesInfoList[0].Paths);
