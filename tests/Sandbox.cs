@@ -12,7 +12,7 @@ namespace galvozo.Tests
     sealed class Sandbox
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "galvozo-test-" + Guid.NewGuid().ToString("N"));
-        public string Repository;
+        public readonly string Repository;
 
         public Sandbox()
         {
@@ -25,11 +25,15 @@ namespace galvozo.Tests
         {
             var instance = new XElement(cls);
             for (int i = 0; i < properties.Length; i += 2)
-            {
-                var list = properties[i + 1] as string[];
-                instance.Add(new XElement((string)properties[i], list == null ? properties[i + 1] : list.Select(v => new XElement("string", v))));
-            }
+                instance.Add(new XElement((string)properties[i], Content(properties[i + 1])));
             return instance;
+        }
+
+        // A value as both files hold it: its text, or a string[] as one <string> element an item.
+        private static object Content(object value)
+        {
+            var list = value as string[];
+            return list == null ? value : list.Select(v => new XElement("string", v));
         }
 
         public static XElement Service(string state)
@@ -59,10 +63,8 @@ namespace galvozo.Tests
             for (int i = 0; i < values.Length; i += 2)
             {
                 object value = values[i + 1];
-                var list = value as string[];
-                string type = value is int ? "int" : list != null ? "string-array" : "string";
-                xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", type),
-                    list == null ? value : list.Select(v => new XElement("string", v))));
+                string type = value is int ? "int" : value is string[] ? "string-array" : "string";
+                xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", type), Content(value)));
             }
             Directory.CreateDirectory(folder);
             xml.Save(Path.Combine(folder, "values.xml"));
