@@ -41,7 +41,7 @@ namespace galvozo
                 Object o = subKey.GetValue("BIOSVersion");
                 if (o != null)
                     bis.Version = o.ToString();
-                o = subKey.GetValue("SystemManufacturer");
+                o = subKey.GetValue("BIOSVendor");
                 if (o != null)
                     bis.Manufacturer = o.ToString();
                 o = subKey.GetValue("BIOSReleaseDate");

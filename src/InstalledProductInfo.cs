@@ -103,8 +103,8 @@ namespace galvozo
                             subkey.Close();
                             continue;
                         }
+                        subkey.Close();
                     }
-                    subkey.Close();
                 }
                 regkey.Close();
             }

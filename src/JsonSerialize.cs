@@ -9,6 +9,21 @@ namespace galvozo
 {
     internal class JsonSerialize
     {
+        // A string as it stands inside JSON quotes: backslashes, quotes and control characters escaped.
+        private static string Escape(object value)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (char ch in Convert.ToString(value)) {
+                if (ch == '\\' || ch == '"')
+                    sb.Append('\\').Append(ch);
+                else if (ch < ' ')
+                    sb.AppendFormat("\\u{0:x4}", (int)ch);
+                else
+                    sb.Append(ch);
+            }
+            return sb.ToString();
+        }
+
         private void SerializeStructProperty(object obj, Type t, string propertyName, bool last)
         {
 
@@ -19,7 +34,7 @@ namespace galvozo
             if (!propertyType.Contains("String"))
                 Console.Write("\"{0}\":{1}", prop.Name, prop.GetValue(obj, null));
             else
-                Console.Write("\"{0}\":\"{1}\"", prop.Name, prop.GetValue(obj, null));
+                Console.Write("\"{0}\":\"{1}\"", prop.Name, Escape(prop.GetValue(obj, null)));
             if (!last)
                 Console.Write(",");
         }
@@ -34,7 +49,7 @@ namespace galvozo
                 var vcCols = (List<string>) prop.GetValue(obj, null);
                 if (vcCols != null)
                     for (int i = 0; i < vcCols.Count; i++) {
-                        Console.Write("\"{0}\"", vcCols[i]);
+                        Console.Write("\"{0}\"", Escape(vcCols[i]));
                         if (i != vcCols.Count - 1)
                             Console.Write(",");
                     }
@@ -75,7 +90,7 @@ namespace galvozo
                         if (!type.Contains("String"))
                         Console.Write("\"{0}\":{1}", props[i].Name, props[i].GetValue(obj, null));
                     else
-                        Console.Write("\"{0}\":\"{1}\"", props[i].Name, props[i].GetValue(obj, null));
+                        Console.Write("\"{0}\":\"{1}\"", props[i].Name, Escape(props[i].GetValue(obj, null)));
                     if (i != props.Length - 1)
                         Console.Write(",");
                 }
@@ -87,16 +102,18 @@ namespace galvozo
             if (!b.Result)
                 return;
             Console.OutputEncoding = new UTF8Encoding(false);
-            Console.Write("\"BiosInfo\":{\"");
+            Console.Write("\"BiosInfo\":{");
             for (int i = 0; i < b.BiosInfoList.Count; i++) {
-                Console.Write("BIOSVersion\":\"{");
-                for (int j = 0; j < b.BiosInfoList[i].BIOSVersion.Count; j++) {
-                    Console.Write("\\\"{0}\\\"", b.BiosInfoList[i].BIOSVersion[j]);
+                Console.Write("\"BIOSVersion\":\"{");
+                for (int j = 0; b.BiosInfoList[i].BIOSVersion != null && j < b.BiosInfoList[i].BIOSVersion.Count; j++) {
+                    Console.Write("\\\"{0}\\\"", Escape(b.BiosInfoList[i].BIOSVersion[j]));
                     if (j != b.BiosInfoList[i].BIOSVersion.Count - 1)
                         Console.Write(",");
                 }
                 Console.Write("}\",");
                 SerializeStruct(b.BiosInfoList[i], typeof(BiosInfo.BiosInfoStruct));
+                if (i != b.BiosInfoList.Count - 1)
+                    Console.Write(",");
             }
             Console.Write("},");
         }

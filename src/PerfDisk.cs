@@ -344,9 +344,10 @@ namespace galvozo
 
                 foreach (DriveInfo d in allDrives)
                 {
-                    // Drives that are not ready, such as removable drives without media, are
-                    // skipped so no counter is opened for an instance that may not exist.
-                    if (d.IsReady == true)
+                    // Drives that are not ready, such as removable drives without media, and drives
+                    // with no LogicalDisk instance, such as mapped network drives, are skipped so no
+                    // counter is opened for an instance that does not exist.
+                    if (d.IsReady == true && PerformanceCounterCategory.InstanceExists(d.Name.Substring(0, 2), "LogicalDisk"))
                     {
                         // Cuts a root path such as "C:\" down to "C:", the form LogicalDisk
                         // instance names take.
@@ -511,10 +512,9 @@ namespace galvozo
                     // Ticks from QueryPerformanceCounter or Stopwatch, not 100-nanosecond units,
                     // even though the field name suggests otherwise.
                     result.Timestamp_Sys100NS = timestamp;
-                    // Derives a base from the raw free-space value and the percentage computed by
-                    // a second NextValue sample. Raw 50000 with NextValue 25 gives 50000 / 0.25 =
-                    // 200000, and the cast truncates any fraction.
-                    result.PercentFreeSpace_Base = (Int64)((result.PercentFreeSpace) / ((float)(per_free_procent.NextValue()) / 100f));
+                    // The base that the raw free-space value is a share of, read from the counter
+                    // itself, so a full disk with no free space still gives its size.
+                    result.PercentFreeSpace_Base = per_free_procent.NextSample().BaseValue;
 
                     // Every stored value is logged for each instance, fourteen log lines per
                     // instance.

@@ -79,6 +79,8 @@ namespace galvozo
             perfProcess.HandleCount = new_.HandleCount;
             perfProcess.PageFileBytes = new_.PageFileBytes;
             Double perfTimestamp = (new_.Timestamp_Sys100NS - old.Timestamp_Sys100NS);
+            // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
+            if (perfTimestamp == 0) perfTimestamp = Double.NaN;
             Double procCount = Environment.ProcessorCount;
             perfProcess.PercentProcessorTime = Convert.ToDouble(100 * (new_.PercentProcessorTime - old.PercentProcessorTime) / perfTimestamp / procCount);
             if (Double.IsNaN(perfProcess.PercentProcessorTime)) perfProcess.PercentProcessorTime = 0;

@@ -71,41 +71,47 @@ namespace galvozo
                     if (queryObj["SerialNumber"] != null) { Int64 sno = Convert.ToInt64(queryObj["SerialNumber"]); volumesInfo.SerialNumber = sno.ToString("X"); }
                     if (queryObj["Name"] != null && !queryObj["Name"].ToString().Contains("Volume"))
                     {
-                        string cancer = queryObj["Name"].ToString().Replace(@"\", @"\\");
+                        string cancer = queryObj["Name"].ToString();
                         volumesInfo.Paths.Add(cancer);
                     }
-                    string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                    string fileName = path + "\\" + "gibepcli.exe";
-                    string arguments = "volumeinfo " + deviceId;
-                    Process process = new Process();
-                    process.StartInfo.UseShellExecute = false;
-                    process.StartInfo.RedirectStandardOutput = true;
-                    process.StartInfo.RedirectStandardInput = true;
-                    process.StartInfo.FileName = fileName;
-                    process.StartInfo.Arguments = arguments;
-                    process = Process.Start(process.StartInfo);
-                    while (!process.StandardOutput.EndOfStream)
+                    try
                     {
-                        string line = process.StandardOutput.ReadLine();
-
-                        bool cancer1 = false;
-                        List<char> cancer2 = new List<char>();
-                        for (int i = 0; i < line.Length; i++)
+                        string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                        string fileName = path + "\\" + "gibepcli.exe";
+                        string arguments = "volumeinfo " + deviceId;
+                        Process process = new Process();
+                        process.StartInfo.UseShellExecute = false;
+                        process.StartInfo.RedirectStandardOutput = true;
+                        process.StartInfo.RedirectStandardInput = true;
+                        process.StartInfo.FileName = fileName;
+                        process.StartInfo.Arguments = arguments;
+                        process = Process.Start(process.StartInfo);
+                        while (!process.StandardOutput.EndOfStream)
                         {
-                            if (Convert.ToInt32(line[i]) == 92)
-                            {
-                                cancer1 = true;
-                                cancer2.Add(line[i]);
-                            }
-                            if (cancer1 && Convert.ToInt32(line[i]) != 0) cancer2.Add(line[i]);
-                        }
-                        string cancerString = new string(cancer2.ToArray());
+                            string line = process.StandardOutput.ReadLine();
 
-                        volumesInfo.DeviceName = cancerString;
-                        volumesInfo.VolumeName = deviceId.Replace(@"\", @"\\");
-                        break;
+                            bool cancer1 = false;
+                            List<char> cancer2 = new List<char>();
+                            for (int i = 0; i < line.Length; i++)
+                            {
+                                if (Convert.ToInt32(line[i]) == 92)
+                                {
+                                    cancer1 = true;
+                                }
+                                if (cancer1 && Convert.ToInt32(line[i]) != 0) cancer2.Add(line[i]);
+                            }
+                            string cancerString = new string(cancer2.ToArray());
+
+                            volumesInfo.DeviceName = cancerString;
+                            volumesInfo.VolumeName = deviceId;
+                            break;
+                        }
+                        process.Close();
                     }
-                    process.Close();
+                    catch (Exception e)
+                    {
+                        volumesInfo.Error = e.Message;
+                    }
                     VolumesInfoList.Add(volumesInfo);
                 }
             }

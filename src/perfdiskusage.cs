@@ -135,6 +135,9 @@ namespace galvozo
             usage.FreeMegabytes = new_.FreeMegabytes;
 
             double time_delta = (new_.Timestamp_Sys100NS - old.Timestamp_Sys100NS);
+            // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
+            if (time_delta == 0)
+                time_delta = Double.NaN;
             usage.PercentDiskTime = Convert.ToDouble(100 * (new_.PercentDiskTime - old.PercentDiskTime) / time_delta);
             if (Double.IsNaN(usage.PercentDiskTime))
                 usage.PercentDiskTime = 0;

@@ -71,13 +71,12 @@ namespace galvozo
                     while (!p.StandardOutput.EndOfStream)
                         strout = p.StandardOutput.ReadToEnd();
 
-                    byte[] buffer1 = Encoding.ASCII.GetBytes(strout);
+                    byte[] buffer1 = Encoding.UTF8.GetBytes(strout);
                     byte[] buffer2 = Compress(buffer1);
                     String output = Convert.ToBase64String(buffer2);
 
                     result.Output = output;
-                    string cmd = cmd_list[i].Replace(@"\", @"\\");
-                    result.Description = cmd.Replace("\"", "");
+                    result.Description = cmd_list[i].Replace("\"", "");
                     p.Close();
                     PerInfoList.Add(result);
                     Thread.Sleep(5000);

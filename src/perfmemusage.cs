@@ -131,6 +131,9 @@ namespace galvozo
             PerfMemUsageStr.CacheBytes = new_.CacheBytes;
 
             double time_delta = (new_.Timestamp_Sys100NS - old.Timestamp_Sys100NS);
+            // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
+            if (time_delta == 0)
+                time_delta = Double.NaN;
             PerfMemUsageStr.PageFaultsPersec = Convert.ToDouble(10000000 * (new_.PageFaultsPersec - old.PageFaultsPersec) / time_delta);
             if (Double.IsNaN(PerfMemUsageStr.PageFaultsPersec))
                 PerfMemUsageStr.PageFaultsPersec = 0;

@@ -14,7 +14,7 @@ namespace galvozo.Tests
         private static Sandbox RegistryMachine()
         {
             var machine = new Sandbox();
-            machine.Key(true, @"HARDWARE\DESCRIPTION\System\BIOS", "BIOSVersion", "REG - 1.07", "SystemManufacturer", "Registry Vendor", "BIOSReleaseDate", "03/14/2024");
+            machine.Key(true, @"HARDWARE\DESCRIPTION\System\BIOS", "BIOSVersion", "REG - 1.07", "BIOSVendor", "Registry Vendor", "BIOSReleaseDate", "03/14/2024");
             machine.Key(true, @"HARDWARE\DESCRIPTION\System", "SystemBiosVersion", new[] { "REG - 1.07", "BIOS Date: 03/14/24" });
             machine.Key(true, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "Hostname", "reg-host", "Domain", "reg.local");
             machine.Key(true, CurrentVersion, "CurrentBuildNumber", "19045", "UBR", 3803, "ProductName", "Windows 10 Pro", "SystemRoot", @"C:\Windows");
@@ -35,7 +35,7 @@ namespace galvozo.Tests
                 Sandbox.Wmi("Win32_OperatingSystem", "BuildNumber", "19045", "Locale", "0409", "Caption", "Windows 10"),
                 Sandbox.Wmi("Win32_Processor", "Name", "Wmi CPU", "NumberOfCores", "6"),
                 Sandbox.Wmi("Win32_NetworkAdapter", "Description", "Ethernet"),
-                Sandbox.Wmi("Win32_NetworkAdapterConfiguration", "IPAddress", new[] { "192.0.2.15" }, "IPEnabled", "TRUE"),
+                Sandbox.Wmi("Win32_NetworkAdapterConfiguration", "IPAddress", new[] { "192.0.2.15" }, "IPEnabled", "TRUE", "Description", "Realtek \"Gaming\" 2.5GbE"),
                 Sandbox.Wmi("Win32_DiskDrive", "Model", "SSD", "Size", "512105932800"),
                 Sandbox.Wmi("Win32_UserAccount", "Name", "Administrator", "LocalAccount", "TRUE"),
                 Sandbox.Wmi("Win32_PerfRawData_PerfOS_Memory", "AvailableBytes", "8589934592"),
@@ -53,6 +53,7 @@ namespace galvozo.Tests
             Assert.Equal(6, (int)json["CpuInfo"]["CpuList"][0]["NumberOfCores"]);
             Assert.Equal("Ethernet", (string)json["NetInfo"]["NicList"][0]["Description"]);
             Assert.Equal("192.0.2.15", (string)json["NetInfo"]["NetworkList"][0]["IPAddress"][0]);
+            Assert.Equal("Realtek \"Gaming\" 2.5GbE", (string)json["NetInfo"]["NetworkList"][0]["Description"]);
             Assert.Equal("SSD", (string)json["DiskInfo"]["DiskList"][0]["Model"]);
             Assert.Equal("Administrator", (string)json["AccountInfo"]["AccountList"][0]["Name"]);
             Assert.Equal("App", (string)json["InstalledProductInfo"]["ProductList"].Single()["Name"]);
@@ -107,6 +108,19 @@ namespace galvozo.Tests
             Assert.Equal(@"C:\Windows", (string)os["WindowsDirectory"]);
             Assert.Equal("Intel64 Family 6", (string)json["CpuInfo"]["CpuList"].Single()["Description"]);
             Assert.Null(json["NetInfo"]);
+        }
+
+        [Fact]
+        public void A_bios_key_without_a_version_list_still_gives_the_document()
+        {
+            var machine = new Sandbox();
+            machine.Write(Sandbox.Service("Stopped"));
+            machine.Key(true, @"HARDWARE\DESCRIPTION\System\BIOS", "BIOSVersion", "REG - 1.07");
+
+            JObject json = machine.Start(false);
+
+            Assert.Equal("{}", (string)json["BiosInfo"]["BIOSVersion"]);
+            Assert.Equal("REG - 1.07", (string)json["BiosInfo"]["Version"]);
         }
 
         [Fact]

@@ -86,8 +86,8 @@ namespace galvozo.Tests
             Assert.True(perfinfo.Result);
             var expected = new[]
             {
-                new[] { "/C " + folder + @"\\gibepcli.exe status", "gibepcli status: no agent driver on this machine\n" },
-                new[] { "/C " + folder + @"\\gibepcli.exe pooldump", "gibepcli pooldump: no agent driver on this machine\n" },
+                new[] { "/C " + folder + @"\gibepcli.exe status", "gibepcli status: no agent driver on this machine\n" },
+                new[] { "/C " + folder + @"\gibepcli.exe pooldump", "gibepcli pooldump: no agent driver on this machine\n" },
                 new[] { "/C fltmc filters", "fltmc filters: no filter manager on this machine\n" },
                 new[] { "/C fltmc instances", "fltmc instances: no filter manager on this machine\n" },
                 new[] { "/C sc query", "sc query: no service control manager on this machine\n" },
@@ -115,10 +115,10 @@ namespace galvozo.Tests
             volumes.get(Sandbox.OpenLog());
 
             Assert.Equal(new[] { "D470BEAA", "FF" }, volumes.VolumesInfoList.Select(v => v.SerialNumber));
-            Assert.Equal(new[] { @"C:\\" }, volumes.VolumesInfoList[0].Paths);
+            Assert.Equal(new[] { @"C:\" }, volumes.VolumesInfoList[0].Paths);
             Assert.Empty(volumes.VolumesInfoList[1].Paths);
-            Assert.Equal(new[] { @"\\\\?\\Volume{4c1b}", @"\\\\?\\Volume{9b2e}" }, volumes.VolumesInfoList.Select(v => v.VolumeName));
-            Assert.Equal(new[] { @"\\Device\\Volume{4c1b}", @"\\Device\\Volume{9b2e}" }, volumes.VolumesInfoList.Select(v => v.DeviceName));
+            Assert.Equal(new[] { @"\\?\Volume{4c1b}", @"\\?\Volume{9b2e}" }, volumes.VolumesInfoList.Select(v => v.VolumeName));
+            Assert.Equal(new[] { @"\Device\Volume{4c1b}", @"\Device\Volume{9b2e}" }, volumes.VolumesInfoList.Select(v => v.DeviceName));
             Assert.Equal("FAT32", volumes.VolumesInfoList[1].FileSystem);
         }
     }
