@@ -62,8 +62,7 @@ namespace galvozo
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Volume");
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    VolumesInfoStruct volumesInfo;
-                    volumesInfo = new VolumesInfoStruct();
+                    VolumesInfoStruct volumesInfo = new VolumesInfoStruct();
                     volumesInfo.Paths = new List<string>();
                     string deviceId = "";
                     if (queryObj["DeviceID"] != null) deviceId = queryObj["DeviceID"].ToString();
@@ -71,8 +70,7 @@ namespace galvozo
                     if (queryObj["SerialNumber"] != null) { Int64 sno = Convert.ToInt64(queryObj["SerialNumber"]); volumesInfo.SerialNumber = sno.ToString("X"); }
                     if (queryObj["Name"] != null && !queryObj["Name"].ToString().Contains("Volume"))
                     {
-                        string cancer = queryObj["Name"].ToString();
-                        volumesInfo.Paths.Add(cancer);
+                        volumesInfo.Paths.Add(queryObj["Name"].ToString());
                     }
                     try
                     {
@@ -90,19 +88,18 @@ namespace galvozo
                         {
                             string line = process.StandardOutput.ReadLine();
 
-                            bool cancer1 = false;
-                            List<char> cancer2 = new List<char>();
+                            bool deviceNameStarted = false;
+                            List<char> deviceNameChars = new List<char>();
                             for (int i = 0; i < line.Length; i++)
                             {
-                                if (Convert.ToInt32(line[i]) == 92)
+                                if (line[i] == '\\')
                                 {
-                                    cancer1 = true;
+                                    deviceNameStarted = true;
                                 }
-                                if (cancer1 && Convert.ToInt32(line[i]) != 0) cancer2.Add(line[i]);
+                                if (deviceNameStarted && line[i] != '\0') deviceNameChars.Add(line[i]);
                             }
-                            string cancerString = new string(cancer2.ToArray());
 
-                            volumesInfo.DeviceName = cancerString;
+                            volumesInfo.DeviceName = new string(deviceNameChars.ToArray());
                             volumesInfo.VolumeName = deviceId;
                             break;
                         }
