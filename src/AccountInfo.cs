@@ -15,20 +15,20 @@ namespace galvozo
         [DataContractAttribute]
         public struct AccountInfoStruct
         {
-            private string cap;
-            private string desc;
+            private string caption;
+            private string description;
             private string domain;
             private string name;
             private string sid;
             private string sidtype;
             private string status;
-            private bool la;
-            private int at;
+            private bool localAccount;
+            private int accountType;
 
             [DataMemberAttribute(EmitDefaultValue=false, Order=1)]
-            public string Caption { get { return cap; } set { cap = value; } }
+            public string Caption { get { return caption; } set { caption = value; } }
             [DataMemberAttribute(EmitDefaultValue = false, Order = 2)]
-            public string Description { get { return desc; } set { desc = value; } }
+            public string Description { get { return description; } set { description = value; } }
             [DataMemberAttribute(EmitDefaultValue = false, Order = 3)]
             public string Domain { get { return domain; } set { domain = value; } }
             [DataMemberAttribute(EmitDefaultValue = false, Order = 4)]
@@ -40,10 +40,10 @@ namespace galvozo
             [DataMemberAttribute(EmitDefaultValue = false, Order = 7)]
             public string Status { get { return status; } set { status = value; } }
             [DataMemberAttribute(EmitDefaultValue = false, Order = 8)]
-            public bool LocalAccount { get { return la; } set { la = value; } }
+            public bool LocalAccount { get { return localAccount; } set { localAccount = value; } }
 
             [DataMemberAttribute(Order = 9)]
-            public int AccountType { get { return at; } set { at = value; } }
+            public int AccountType { get { return accountType; } set { accountType = value; } }
         }
         public List<AccountInfoStruct> AccountInfoList;
         private string error;

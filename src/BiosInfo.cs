@@ -12,18 +12,18 @@ namespace galvozo
     {
         public struct BiosInfoStruct
         {
-            private List<string> biosv;
-            private string manu;
+            private List<string> biosVersion;
+            private string manufacturer;
             private string version;
-            private string relasedate;
+            private string releaseDate;
             private string status;
             private string error;
             private string serialnumber;
 
-            public List<string> BIOSVersion { get { return biosv; } set { biosv = value; } }
-            public string Manufacturer { get { return manu; } set { manu = value; } }
+            public List<string> BIOSVersion { get { return biosVersion; } set { biosVersion = value; } }
+            public string Manufacturer { get { return manufacturer; } set { manufacturer = value; } }
             public string Version { get { return version; } set { version = value; } }
-            public string ReleaseDate { get { return relasedate; } set { relasedate = value; } }
+            public string ReleaseDate { get { return releaseDate; } set { releaseDate = value; } }
             public string Status { get { return status; } set { status = value; } }
             public string Error { get { return error; } set { error = value; } }
             public string SerialNumber { get { return serialnumber; } set { serialnumber = value; } }

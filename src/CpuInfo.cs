@@ -18,11 +18,11 @@ namespace galvozo
             private string name;
             private string deviceid;
             private string status;
-            private int aw;
-            private int arch;
-            private int ncores;
-            private int nproc;
-            private int mcs;
+            private int addressWidth;
+            private int architecture;
+            private int numberOfCores;
+            private int numberOfLogicalProcessors;
+            private int maxClockSpeed;
             private int threadcount;
 
             [DataMemberAttribute(EmitDefaultValue=false, Order=1)]
@@ -34,15 +34,15 @@ namespace galvozo
             [DataMemberAttribute(EmitDefaultValue = false, Order = 4)]
             public string Status { get { return status; } set { status = value; } }
             [DataMemberAttribute(Order = 5)]
-            public int AddressWidth { get { return aw; } set { aw = value; } }
+            public int AddressWidth { get { return addressWidth; } set { addressWidth = value; } }
             [DataMemberAttribute(Order = 6)]
-            public int Architecture { get { return arch; } set { arch = value; } }
+            public int Architecture { get { return architecture; } set { architecture = value; } }
             [DataMemberAttribute(Order = 7)]
-            public int NumberOfCores { get { return ncores; } set { ncores = value; } }
+            public int NumberOfCores { get { return numberOfCores; } set { numberOfCores = value; } }
             [DataMemberAttribute(Order = 8)]
-            public int NumberOfLogicalProcessors { get { return nproc; } set { nproc = value; } }
+            public int NumberOfLogicalProcessors { get { return numberOfLogicalProcessors; } set { numberOfLogicalProcessors = value; } }
             [DataMemberAttribute(Order = 9)]
-            public int MaxClockSpeed { get { return mcs; } set { mcs = value; } }
+            public int MaxClockSpeed { get { return maxClockSpeed; } set { maxClockSpeed = value; } }
             [DataMemberAttribute(Order = 10)]
             public int ThreadCount { get { return threadcount; } set { threadcount = value; } }
         }

@@ -19,7 +19,7 @@ namespace galvozo
             private string firmwarerevision;
             private string pnpdeviceid;
             private string deviceid;
-            private int np;
+            private int partitions;
 
             [DataMemberAttribute(Order = 1)]
             public long Size { get { return size; } set { size = value; } }
@@ -38,7 +38,7 @@ namespace galvozo
             [DataMemberAttribute(EmitDefaultValue = false, Order = 8)]
             public string DeviceID { get { return deviceid; } set { deviceid = value; } }
             [DataMemberAttribute(Order = 9)]
-            public int Partitions { get { return np; } set { np = value; } }
+            public int Partitions { get { return partitions; } set { partitions = value; } }
         }
         public List<DiskInfoStruct> DiskInfoList;
         public bool Result = false;

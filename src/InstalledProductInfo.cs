@@ -94,9 +94,9 @@ namespace galvozo
                                 ip.Vendor = "Unknown";
                             if (string.IsNullOrEmpty(ip.Version))
                                 ip.Version = "Unknown";
-                            string key1 = ip.Name + ";" + ip.Vendor + ";" + ip.Version;
-                            if (!Products.ContainsKey(key1))
-                                Products.Add(key1, ip);
+                            string productKey = ip.Name + ";" + ip.Vendor + ";" + ip.Version;
+                            if (!Products.ContainsKey(productKey))
+                                Products.Add(productKey, ip);
                         }
                         else
                         {

@@ -46,11 +46,11 @@ namespace galvozo
             string propertyType = prop.PropertyType.Name;
             if (propertyType.Contains("List")) {
                 Console.Write("\"{0}\":[", propertyName);
-                var vcCols = (List<string>) prop.GetValue(obj, null);
-                if (vcCols != null)
-                    for (int i = 0; i < vcCols.Count; i++) {
-                        Console.Write("\"{0}\"", Escape(vcCols[i]));
-                        if (i != vcCols.Count - 1)
+                var values = (List<string>) prop.GetValue(obj, null);
+                if (values != null)
+                    for (int i = 0; i < values.Count; i++) {
+                        Console.Write("\"{0}\"", Escape(values[i]));
+                        if (i != values.Count - 1)
                             Console.Write(",");
                     }
                 if (last)
@@ -292,11 +292,11 @@ namespace galvozo
                 return;
             Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("\"PerfInfo\":{\"Data\":[");
-            for (int i = 0; i < p.PerInfoList.Count; i++) {
+            for (int i = 0; i < p.PerfInfoList.Count; i++) {
                 Console.Write("{");
-                SerializeStruct(p.PerInfoList[i], typeof(PerfInfo.CommandResult));
+                SerializeStruct(p.PerfInfoList[i], typeof(PerfInfo.CommandResult));
                 Console.Write("}");
-                if (i != p.PerInfoList.Count - 1)
+                if (i != p.PerfInfoList.Count - 1)
                     Console.Write(",");
             }
             Console.Write("],");

@@ -60,8 +60,8 @@ namespace galvozo
 					
 				try
 				{
-					ManagementObjectSearcher seacher = new ManagementObjectSearcher("select * from Win32_ComputerSystem");
-					foreach (ManagementObject managementObject in seacher.Get())
+					ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_ComputerSystem");
+					foreach (ManagementObject managementObject in searcher.Get())
 					{
 						MachineInfoStruct machineInfo = new MachineInfoStruct();
                                                 if (managementObject["DNSHostName"] != null)

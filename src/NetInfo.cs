@@ -79,8 +79,8 @@ namespace galvozo
 					ns.Nic = new List<NicStruct>();
 					ns.Network = new List<NetworkStruct>();
 
-					ManagementObjectSearcher seacher = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
-					foreach (ManagementObject managementObject in seacher.Get())
+					ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapter");
+					foreach (ManagementObject managementObject in searcher.Get())
 					{
 						NicStruct nicStruct = new NicStruct();
 						if (managementObject["AdapterType"] != null)
@@ -125,8 +125,8 @@ namespace galvozo
 						ns.Nic.Add(nicStruct);
 					}
 
-					ManagementObjectSearcher seacher2 = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
-					foreach (ManagementObject managementObject in seacher2.Get())
+					ManagementObjectSearcher searcher2 = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration");
+					foreach (ManagementObject managementObject in searcher2.Get())
 					{
 						NetworkStruct network=new NetworkStruct();
 						if (managementObject["IPAddress"] != null)

@@ -177,12 +177,12 @@ namespace galvozo
         /// </summary>
         private void getByRegistry()
         {
-            SysInfoRegistry Registry = new SysInfoRegistry();
+            SysInfoRegistry registry = new SysInfoRegistry();
             // RegOpenKey returns null when the key cannot be opened, which the check below relies
             // on.
-            RegistryKey rkWinNT = Registry.RegOpenKey(0, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            RegistryKey rkWinNT = registry.RegOpenKey(0, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
-            OsInfoStruct Struct = new OsInfoStruct();
+            OsInfoStruct osInfo = new OsInfoStruct();
 
             // When the key is missing, every field read from it stays at its default, but the
             // record is still added below.
@@ -193,51 +193,51 @@ namespace galvozo
                 {
                     // Convert.ToInt32 parses the stored text and throws on a non-numeric value;
                     // nothing here catches that.
-                    Struct.BuildNumber = Convert.ToInt32(CurrentBuildNumber);
-                    Struct.FullBuildNumber = CurrentBuildNumber.ToString();
+                    osInfo.BuildNumber = Convert.ToInt32(CurrentBuildNumber);
+                    osInfo.FullBuildNumber = CurrentBuildNumber.ToString();
                 }
 
                 object UBR = rkWinNT.GetValue("UBR");
                 if (UBR != null)
-                    Struct.FullBuildNumber += "." + UBR.ToString();
+                    osInfo.FullBuildNumber += "." + UBR.ToString();
 
                 object objOperatingSystemBuildType = rkWinNT.GetValue("CurrentType");
                 if (objOperatingSystemBuildType != null)
-                    Struct.BuildType = objOperatingSystemBuildType.ToString();
-                Struct.Version = "";
-                Struct.BootDevice = "";
+                    osInfo.BuildType = objOperatingSystemBuildType.ToString();
+                osInfo.Version = "";
+                osInfo.BootDevice = "";
 
                 object objOperatingSystemCaption = rkWinNT.GetValue("ProductName");
                 if (objOperatingSystemCaption != null)
-                    Struct.Caption = objOperatingSystemCaption.ToString();
+                    osInfo.Caption = objOperatingSystemCaption.ToString();
 
                 object objOperatingSystemSerialNumber = rkWinNT.GetValue("ProductId");
                 if (objOperatingSystemSerialNumber != null)
-                    Struct.SerialNumber = objOperatingSystemSerialNumber.ToString();
+                    osInfo.SerialNumber = objOperatingSystemSerialNumber.ToString();
                 object objOperatingSystemWindowsDirectory = rkWinNT.GetValue("SystemRoot");
                 if (objOperatingSystemWindowsDirectory != null)
-                    Struct.WindowsDirectory = objOperatingSystemWindowsDirectory.ToString();
+                    osInfo.WindowsDirectory = objOperatingSystemWindowsDirectory.ToString();
                 // The key is closed only on this path; the null path opened nothing.
                 rkWinNT.Close();
             }
 
 
-            RegistryKey rkKeyboard = Registry.RegOpenKey(0, @"SYSTEM\ControlSet001\Control\Nls\Locale");
+            RegistryKey rkLocale = registry.RegOpenKey(0, @"SYSTEM\ControlSet001\Control\Nls\Locale");
 
-            if (rkKeyboard != null)
+            if (rkLocale != null)
             {
                 // An empty name reads the key's default value, which is parsed as hexadecimal:
                 // "00000409" becomes 1033.
-                object objKeyboardLayout = rkKeyboard.GetValue("");
-                if (objKeyboardLayout != null)
-                    Struct.Locale = int.Parse(objKeyboardLayout.ToString(), NumberStyles.HexNumber);
+                object objLocale = rkLocale.GetValue("");
+                if (objLocale != null)
+                    osInfo.Locale = int.Parse(objLocale.ToString(), NumberStyles.HexNumber);
 
-                rkKeyboard.Close();
+                rkLocale.Close();
             }
             // An empty Error marks the record as read without a recorded failure; the field is
             // always serialized.
-            Struct.Error = "";
-            OsInfoList.Add(Struct);
+            osInfo.Error = "";
+            OsInfoList.Add(osInfo);
             Result = true;
         }
 

@@ -323,14 +323,14 @@ namespace galvozo
         private void GetDiskPerfsNative(LogWriter log)
         {
             // Counter instance names collected from the drive list, with "_Total" appended last.
-            List<string> tmp = new List<string>();
+            List<string> instanceNames = new List<string>();
 
             try
             {
                 PerformanceCounter per_usage = null, per_read_time = null, per_write_time = null;
                 PerformanceCounter per_reads_per_sec = null, per_writes_per_sec = null, per_trans_per_sec = null;
                 PerformanceCounter per_read_bytes_per_sec = null, per_write_bytes_per_sec = null, per_bytes_per_sec = null;
-                PerformanceCounter per_idle_time = null, per_free_megabytes = null, per_free_procent = null;
+                PerformanceCounter per_idle_time = null, per_free_megabytes = null, per_free_percent = null;
 
                 DriveInfo[] allDrives = DriveInfo.GetDrives();
 
@@ -351,16 +351,16 @@ namespace galvozo
                     {
                         // Cuts a root path such as "C:\" down to "C:", the form LogicalDisk
                         // instance names take.
-                        tmp.Add(d.Name.Substring(0, 2));
+                        instanceNames.Add(d.Name.Substring(0, 2));
                     }
                 }
 
                 // The aggregate instance is sampled like a drive and stored under the key
                 // "_Total".
-                tmp.Add("_Total");
+                instanceNames.Add("_Total");
                 long timestamp;
 
-                foreach (string disk in tmp)
+                foreach (string disk in instanceNames)
                 {
                     // Every numeric field starts at 0, which makes the += steps below equal plain
                     // assignment. The placeholder name is overwritten on the next line.
@@ -486,8 +486,8 @@ namespace galvozo
                         log.LogWrite("Counter % Free Space does not exist!");
                     }
 
-                    per_free_procent = new PerformanceCounter("LogicalDisk", "% Free Space", disk);
-                    per_free_procent.NextValue();
+                    per_free_percent = new PerformanceCounter("LogicalDisk", "% Free Space", disk);
+                    per_free_percent.NextValue();
 
                     // One pause per instance covers all twelve counters primed above.
                     Thread.Sleep(1000);
@@ -508,13 +508,13 @@ namespace galvozo
                     result.PercentIdleTime += Convert.ToInt64(per_idle_time.RawValue);
                     // Holds the raw value of the Free Megabytes counter.
                     result.FreeMegabytes = Convert.ToInt64(per_free_megabytes.RawValue);
-                    result.PercentFreeSpace = Convert.ToInt64(per_free_procent.RawValue);
+                    result.PercentFreeSpace = Convert.ToInt64(per_free_percent.RawValue);
                     // Ticks from QueryPerformanceCounter or Stopwatch, not 100-nanosecond units,
                     // even though the field name suggests otherwise.
                     result.Timestamp_Sys100NS = timestamp;
                     // The base that the raw free-space value is a share of, read from the counter
                     // itself, so a full disk with no free space still gives its size.
-                    result.PercentFreeSpace_Base = per_free_procent.NextSample().BaseValue;
+                    result.PercentFreeSpace_Base = per_free_percent.NextSample().BaseValue;
 
                     // Every stored value is logged for each instance, fourteen log lines per
                     // instance.

@@ -79,9 +79,9 @@ namespace galvozo
                         PerfInfo perfinfo = new PerfInfo();
                         perfinfo.get(log);
 
-                        PerfMemUsage told_mem = perfinfo.getPerfMem(log, use_wmi);
-                        PerfProcessUsage told_percent = perfinfo.getPerfProcess(log, use_wmi);
-                        PerfDiskUsage told_disk = use_wmi ? perfinfo.getPerfDisk(log) : new PerfDiskUsage();
+                        PerfMemUsage memusage = perfinfo.getPerfMem(log, use_wmi);
+                        PerfProcessUsage processusage = perfinfo.getPerfProcess(log, use_wmi);
+                        PerfDiskUsage diskusage = use_wmi ? perfinfo.getPerfDisk(log) : new PerfDiskUsage();
 
                         VolumesInfo volumesinfo = new VolumesInfo();
                         volumesinfo.get(log);
@@ -89,7 +89,7 @@ namespace galvozo
 
 			try
 			{
-                js.Serialize(biosinfo, machineinfo, osinfo, cpuinfo, netinfo, diskinfo, accountinfo, productinfo, perfinfo, told_mem, told_percent, told_disk, volumesinfo);
+                js.Serialize(biosinfo, machineinfo, osinfo, cpuinfo, netinfo, diskinfo, accountinfo, productinfo, perfinfo, memusage, processusage, diskusage, volumesinfo);
 
                         }
                         catch (Exception ex)

@@ -40,7 +40,7 @@ namespace galvozo
             }
         }
 
-        public List<CommandResult> PerInfoList;
+        public List<CommandResult> PerfInfoList;
 
         private string _Error;
         public string Error
@@ -53,7 +53,7 @@ namespace galvozo
         {
             try
             {
-                PerInfoList = new List<CommandResult>();
+                PerfInfoList = new List<CommandResult>();
                 string path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string[] cmd_list = { "/C \"" + path + "\\gibepcli.exe\" status", "/C \"" + path + "\\gibepcli.exe\" pooldump", "/C fltmc filters", "/C fltmc instances", "/C sc query", "/C sc query type= driver" };
                 for (int i = 0; i < cmd_list.Length; i++)
@@ -78,7 +78,7 @@ namespace galvozo
                     result.Output = output;
                     result.Description = cmd_list[i].Replace("\"", "");
                     p.Close();
-                    PerInfoList.Add(result);
+                    PerfInfoList.Add(result);
                     Thread.Sleep(5000);
                 }
                 Result = true;

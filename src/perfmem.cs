@@ -35,77 +35,77 @@ namespace galvozo
             {
                 PerfMemStr = new PerfMemStruct();
 
-                ManagementObjectSearcher results = new
+                ManagementObjectSearcher searcher = new
                     ManagementObjectSearcher("select * from Win32_PerfRawData_PerfOS_Memory");
-                ManagementObjectCollection.ManagementObjectEnumerator it = results.Get().GetEnumerator();
+                ManagementObjectCollection.ManagementObjectEnumerator it = searcher.Get().GetEnumerator();
                 while (it.MoveNext())
                 {
-                    ManagementObject job = (ManagementObject)it.Current;
-                    if (job["Name"] != null)
-                        PerfMemStr.Name = job["Name"].ToString();
+                    ManagementObject queryObj = (ManagementObject)it.Current;
+                    if (queryObj["Name"] != null)
+                        PerfMemStr.Name = queryObj["Name"].ToString();
                     try
                     {
-                        PerfMemStr.Timestamp_Sys100NS = Convert.ToInt64(job["Timestamp_Sys100NS"]);
+                        PerfMemStr.Timestamp_Sys100NS = Convert.ToInt64(queryObj["Timestamp_Sys100NS"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.AvailableBytes = Convert.ToInt64(job["AvailableBytes"]);
+                        PerfMemStr.AvailableBytes = Convert.ToInt64(queryObj["AvailableBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.PoolNonpagedBytes = Convert.ToInt64(job["PoolNonpagedBytes"]);
+                        PerfMemStr.PoolNonpagedBytes = Convert.ToInt64(queryObj["PoolNonpagedBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.PoolPagedBytes = Convert.ToInt64(job["PoolPagedBytes"]);
+                        PerfMemStr.PoolPagedBytes = Convert.ToInt64(queryObj["PoolPagedBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.PoolPagedResidentBytes = Convert.ToInt64(job["PoolPagedResidentBytes"]);
+                        PerfMemStr.PoolPagedResidentBytes = Convert.ToInt64(queryObj["PoolPagedResidentBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.CommittedBytes = Convert.ToInt64(job["CommittedBytes"]);
+                        PerfMemStr.CommittedBytes = Convert.ToInt64(queryObj["CommittedBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.CommitLimit = Convert.ToInt64(job["CommitLimit"]);
+                        PerfMemStr.CommitLimit = Convert.ToInt64(queryObj["CommitLimit"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.CacheBytes = Convert.ToInt64(job["CacheBytes"]);
+                        PerfMemStr.CacheBytes = Convert.ToInt64(queryObj["CacheBytes"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.PageFaultsPersec = Convert.ToInt64(job["PageFaultsPersec"]);
+                        PerfMemStr.PageFaultsPersec = Convert.ToInt64(queryObj["PageFaultsPersec"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.PageReadsPersec = Convert.ToInt64(job["PageReadsPersec"]);
+                        PerfMemStr.PageReadsPersec = Convert.ToInt64(queryObj["PageReadsPersec"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.CacheFaultsPersec = Convert.ToInt64(job["CacheFaultsPersec"]);
+                        PerfMemStr.CacheFaultsPersec = Convert.ToInt64(queryObj["CacheFaultsPersec"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.TransitionFaultsPersec = Convert.ToInt64(job["TransitionFaultsPersec"]);
+                        PerfMemStr.TransitionFaultsPersec = Convert.ToInt64(queryObj["TransitionFaultsPersec"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                     try
                     {
-                        PerfMemStr.WriteCopiesPersec = Convert.ToInt64(job["WriteCopiesPersec"]);
+                        PerfMemStr.WriteCopiesPersec = Convert.ToInt64(queryObj["WriteCopiesPersec"]);
                     }
                     catch (Exception e) { log.LogWrite(e.Message); }
                 }

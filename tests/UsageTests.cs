@@ -93,8 +93,8 @@ namespace galvozo.Tests
                 new[] { "/C sc query", "sc query: no service control manager on this machine\n" },
                 new[] { "/C sc query type= driver", "sc query type= driver: no service control manager on this machine\n" },
             };
-            Assert.Equal(expected.Select(e => e[0]), perfinfo.PerInfoList.Select(r => r.Description));
-            Assert.Equal(expected.Select(e => e[1]), perfinfo.PerInfoList.Select(r => Decompress(r.Output)));
+            Assert.Equal(expected.Select(e => e[0]), perfinfo.PerfInfoList.Select(r => r.Description));
+            Assert.Equal(expected.Select(e => e[1]), perfinfo.PerfInfoList.Select(r => Decompress(r.Output)));
         }
 
         private static string Decompress(string output)
