@@ -74,9 +74,9 @@ namespace galvozo
                     if (type.Contains("Bool")) {
                         var boolstring = props[i].GetValue(obj, null).ToString();
                         if (boolstring.Contains("True"))
-                            Console.Write("\"{0}\":true", props[i].Name, props[i].GetValue(obj, null));
+                            Console.Write("\"{0}\":true", props[i].Name);
                         if (boolstring.Contains("False"))
-                            Console.Write("\"{0}\":false", props[i].Name, props[i].GetValue(obj, null));
+                            Console.Write("\"{0}\":false", props[i].Name);
                     }
                     else
                         if (type.Contains("Double")) {

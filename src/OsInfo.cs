@@ -341,8 +341,7 @@ namespace galvozo
                             {
                                 // Parsed as hexadecimal like the registry path so both sources
                                 // produce the same number: "0409" becomes 1033.
-                                int iKeyboard = int.Parse(moQuery["Locale"].ToString(), NumberStyles.HexNumber);
-                                result.Locale = iKeyboard;
+                                result.Locale = int.Parse(moQuery["Locale"].ToString(), NumberStyles.HexNumber);
                             }
                             catch (Exception ex)
                             {

@@ -494,21 +494,21 @@ namespace galvozo
 
                     // RawValue gives the undivided counter count, matching the raw management
                     // class used by get, so both paths store comparable kinds of values.
-                    result.PercentDiskTime = Convert.ToInt64(per_usage.RawValue);
-                    result.PercentDiskReadTime = Convert.ToInt64(per_read_time.RawValue);
-                    result.PercentDiskWriteTime = Convert.ToInt64(per_write_time.RawValue);
+                    result.PercentDiskTime = per_usage.RawValue;
+                    result.PercentDiskReadTime = per_read_time.RawValue;
+                    result.PercentDiskWriteTime = per_write_time.RawValue;
                     // The fields start at 0, so += stores the raw reading unchanged.
-                    result.DiskReadsPersec += Convert.ToInt64(per_reads_per_sec.RawValue);
-                    result.DiskWritesPersec += Convert.ToInt64(per_writes_per_sec.RawValue);
-                    result.DiskTransfersPersec += Convert.ToInt64(per_trans_per_sec.RawValue);
-                    result.DiskBytesPersec += Convert.ToInt64(per_bytes_per_sec.RawValue);
-                    result.DiskWriteBytesPersec += Convert.ToInt64(per_write_bytes_per_sec.RawValue);
-                    result.DiskReadBytesPersec += Convert.ToInt64(per_read_bytes_per_sec.RawValue);
+                    result.DiskReadsPersec += per_reads_per_sec.RawValue;
+                    result.DiskWritesPersec += per_writes_per_sec.RawValue;
+                    result.DiskTransfersPersec += per_trans_per_sec.RawValue;
+                    result.DiskBytesPersec += per_bytes_per_sec.RawValue;
+                    result.DiskWriteBytesPersec += per_write_bytes_per_sec.RawValue;
+                    result.DiskReadBytesPersec += per_read_bytes_per_sec.RawValue;
 
-                    result.PercentIdleTime += Convert.ToInt64(per_idle_time.RawValue);
+                    result.PercentIdleTime += per_idle_time.RawValue;
                     // Holds the raw value of the Free Megabytes counter.
-                    result.FreeMegabytes = Convert.ToInt64(per_free_megabytes.RawValue);
-                    result.PercentFreeSpace = Convert.ToInt64(per_free_percent.RawValue);
+                    result.FreeMegabytes = per_free_megabytes.RawValue;
+                    result.PercentFreeSpace = per_free_percent.RawValue;
                     // Ticks from QueryPerformanceCounter or Stopwatch, not 100-nanosecond units,
                     // even though the field name suggests otherwise.
                     result.Timestamp_Sys100NS = timestamp;

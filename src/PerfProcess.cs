@@ -40,8 +40,7 @@ namespace galvozo
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_PerfRawData_PerfProc_Process");
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    PerfProcessInfoStruct perfProcessInfo;
-                    perfProcessInfo = new PerfProcessInfoStruct();
+                    PerfProcessInfoStruct perfProcessInfo = new PerfProcessInfoStruct();
                     try { perfProcessInfo.ProcessId = Convert.ToInt64(queryObj["IDProcess"]); } catch (Exception e) { log.LogWrite(e.Message); }
                     if (queryObj["Name"] != null) perfProcessInfo.Name = queryObj["Name"].ToString();
                     try { perfProcessInfo.Timestamp_Sys100NS = Convert.ToInt64(queryObj["Timestamp_Sys100NS"]); } catch (Exception e) { log.LogWrite(e.Message); }

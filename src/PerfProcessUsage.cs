@@ -65,8 +65,7 @@ namespace galvozo
         }
         public void getPerfProcessUsage(PerfProcess.PerfProcessInfoStruct old, PerfProcess.PerfProcessInfoStruct new_)
         {
-            PerfProcessUsageStruct perfProcess;
-            perfProcess = new PerfProcessUsageStruct();
+            PerfProcessUsageStruct perfProcess = new PerfProcessUsageStruct();
 
             perfProcess.ProcessId = new_.ProcessId;
             perfProcess.Name = new_.Name;
@@ -82,29 +81,29 @@ namespace galvozo
             // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
             if (perfTimestamp == 0) perfTimestamp = Double.NaN;
             Double procCount = Environment.ProcessorCount;
-            perfProcess.PercentProcessorTime = Convert.ToDouble(100 * (new_.PercentProcessorTime - old.PercentProcessorTime) / perfTimestamp / procCount);
+            perfProcess.PercentProcessorTime = 100 * (new_.PercentProcessorTime - old.PercentProcessorTime) / perfTimestamp / procCount;
             if (Double.IsNaN(perfProcess.PercentProcessorTime)) perfProcess.PercentProcessorTime = 0;
-            perfProcess.PercentUserTime = Convert.ToDouble(100 * (new_.PercentUserTime - old.PercentUserTime) / perfTimestamp / procCount);
+            perfProcess.PercentUserTime = 100 * (new_.PercentUserTime - old.PercentUserTime) / perfTimestamp / procCount;
             if (Double.IsNaN(perfProcess.PercentUserTime)) perfProcess.PercentUserTime = 0;
-            perfProcess.PercentPrivilegedTime = Convert.ToDouble(100 * (new_.PercentPrivilegedTime - old.PercentPrivilegedTime) / perfTimestamp / procCount);
+            perfProcess.PercentPrivilegedTime = 100 * (new_.PercentPrivilegedTime - old.PercentPrivilegedTime) / perfTimestamp / procCount;
             if (Double.IsNaN(perfProcess.PercentPrivilegedTime)) perfProcess.PercentPrivilegedTime = 0;
-            perfProcess.PageFaultsPersec = Convert.ToDouble(10000000 * (new_.PageFaultsPersec - old.PageFaultsPersec) / perfTimestamp);
+            perfProcess.PageFaultsPersec = 10000000 * (new_.PageFaultsPersec - old.PageFaultsPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.PageFaultsPersec)) perfProcess.PageFaultsPersec = 0;
-            perfProcess.IOWriteBytesPersec = Convert.ToDouble(10000000 * (new_.IOWriteBytesPersec - old.IOWriteBytesPersec) / perfTimestamp);
+            perfProcess.IOWriteBytesPersec = 10000000 * (new_.IOWriteBytesPersec - old.IOWriteBytesPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOWriteBytesPersec)) perfProcess.IOWriteBytesPersec = 0;
-            perfProcess.IOReadBytesPersec = Convert.ToDouble(10000000 * (new_.IOReadBytesPersec - old.IOReadBytesPersec) / perfTimestamp);
+            perfProcess.IOReadBytesPersec = 10000000 * (new_.IOReadBytesPersec - old.IOReadBytesPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOReadBytesPersec)) perfProcess.IOReadBytesPersec = 0;
-            perfProcess.IOOtherBytesPersec = Convert.ToDouble(10000000 * (new_.IOOtherBytesPersec - old.IOOtherBytesPersec) / perfTimestamp);
+            perfProcess.IOOtherBytesPersec = 10000000 * (new_.IOOtherBytesPersec - old.IOOtherBytesPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOOtherBytesPersec)) perfProcess.IOOtherBytesPersec = 0;
-            perfProcess.IODataBytesPersec = Convert.ToDouble(10000000 * (new_.IODataBytesPersec - old.IODataBytesPersec) / perfTimestamp);
+            perfProcess.IODataBytesPersec = 10000000 * (new_.IODataBytesPersec - old.IODataBytesPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IODataBytesPersec)) perfProcess.IODataBytesPersec = 0;
-            perfProcess.IOWriteOperationsPersec = Convert.ToDouble(10000000 * (new_.IOWriteOperationsPersec - old.IOWriteOperationsPersec) / perfTimestamp);
+            perfProcess.IOWriteOperationsPersec = 10000000 * (new_.IOWriteOperationsPersec - old.IOWriteOperationsPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOWriteOperationsPersec)) perfProcess.IOWriteOperationsPersec = 0;
-            perfProcess.IOReadOperationsPersec = Convert.ToDouble(10000000 * (new_.IOReadOperationsPersec - old.IOReadOperationsPersec) / perfTimestamp);
+            perfProcess.IOReadOperationsPersec = 10000000 * (new_.IOReadOperationsPersec - old.IOReadOperationsPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOReadOperationsPersec)) perfProcess.IOReadOperationsPersec = 0;
-            perfProcess.IOOtherOperationsPersec = Convert.ToDouble(10000000 * (new_.IOOtherOperationsPersec - old.IOOtherOperationsPersec) / perfTimestamp);
+            perfProcess.IOOtherOperationsPersec = 10000000 * (new_.IOOtherOperationsPersec - old.IOOtherOperationsPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IOOtherOperationsPersec)) perfProcess.IOOtherOperationsPersec = 0;
-            perfProcess.IODataOperationsPersec = Convert.ToDouble(10000000 * (new_.IODataOperationsPersec - old.IODataOperationsPersec) / perfTimestamp);
+            perfProcess.IODataOperationsPersec = 10000000 * (new_.IODataOperationsPersec - old.IODataOperationsPersec) / perfTimestamp;
             if (Double.IsNaN(perfProcess.IODataOperationsPersec)) perfProcess.IODataOperationsPersec = 0;
             PerfProcessUsageList.Add(perfProcess);
         }

@@ -18,19 +18,19 @@ namespace galvozo
 			try
 			{
 				ServiceController[] services = ServiceController.GetServices();
-				foreach (System.ServiceProcess.ServiceController service in services)
+				foreach (ServiceController service in services)
 				{
 					if (service.ServiceName == "Winmgmt")
 					{
-						if ((service.Status == System.ServiceProcess.ServiceControllerStatus.Paused) ||
-							(service.Status == System.ServiceProcess.ServiceControllerStatus.PausePending) )
+						if ((service.Status == ServiceControllerStatus.Paused) ||
+							(service.Status == ServiceControllerStatus.PausePending) )
 						{
 							log.LogWrite("Winmgmt is paused");
 							use_wmi = false;
 						}
 						else
 						{
-							if (service.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+							if (service.Status == ServiceControllerStatus.Stopped)
 							{
 								log.LogWrite("Winmgmt is stopped");
 								use_wmi = false;

@@ -138,38 +138,38 @@ namespace galvozo
             // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
             if (time_delta == 0)
                 time_delta = Double.NaN;
-            usage.PercentDiskTime = Convert.ToDouble(100 * (new_.PercentDiskTime - old.PercentDiskTime) / time_delta);
+            usage.PercentDiskTime = 100 * (new_.PercentDiskTime - old.PercentDiskTime) / time_delta;
             if (Double.IsNaN(usage.PercentDiskTime))
                 usage.PercentDiskTime = 0;
-            usage.PercentIdleTime = Convert.ToDouble(100 * (new_.PercentIdleTime - old.PercentIdleTime) / time_delta);
+            usage.PercentIdleTime = 100 * (new_.PercentIdleTime - old.PercentIdleTime) / time_delta;
             if (Double.IsNaN(usage.PercentIdleTime))
                 usage.PercentIdleTime = 0;
-            usage.PercentDiskReadTime = Convert.ToDouble(100 * (new_.PercentDiskReadTime - old.PercentDiskReadTime) / time_delta);
+            usage.PercentDiskReadTime = 100 * (new_.PercentDiskReadTime - old.PercentDiskReadTime) / time_delta;
             if (Double.IsNaN(usage.PercentDiskReadTime))
                 usage.PercentDiskReadTime = 0;
-            usage.PercentDiskWriteTime = Convert.ToDouble(100 * (new_.PercentDiskWriteTime - old.PercentDiskWriteTime) / time_delta);
+            usage.PercentDiskWriteTime = 100 * (new_.PercentDiskWriteTime - old.PercentDiskWriteTime) / time_delta;
             if (Double.IsNaN(usage.PercentDiskWriteTime))
                 usage.PercentDiskWriteTime = 0;
-            usage.PercentFreeSpace = Convert.ToDouble(100.0 * new_.PercentFreeSpace / new_.PercentFreeSpace_Base);
+            usage.PercentFreeSpace = 100.0 * new_.PercentFreeSpace / new_.PercentFreeSpace_Base;
             if (Double.IsNaN(usage.PercentFreeSpace))
                 usage.PercentFreeSpace = 0;
 
-            usage.DiskBytesPersec = Convert.ToDouble(10000000 * (new_.DiskBytesPersec - old.DiskBytesPersec) / time_delta);
+            usage.DiskBytesPersec = 10000000 * (new_.DiskBytesPersec - old.DiskBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskBytesPersec))
                 usage.DiskBytesPersec = 0;
-            usage.DiskReadBytesPersec = Convert.ToDouble(10000000 * (new_.DiskReadBytesPersec - old.DiskReadBytesPersec) / time_delta);
+            usage.DiskReadBytesPersec = 10000000 * (new_.DiskReadBytesPersec - old.DiskReadBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskReadBytesPersec))
                 usage.DiskReadBytesPersec = 0;
-            usage.DiskReadsPersec = Convert.ToDouble(10000000 * (new_.DiskReadsPersec - old.DiskReadsPersec) / time_delta);
+            usage.DiskReadsPersec = 10000000 * (new_.DiskReadsPersec - old.DiskReadsPersec) / time_delta;
             if (Double.IsNaN(usage.DiskReadsPersec))
                 usage.DiskReadsPersec = 0;
-            usage.DiskTransfersPersec = Convert.ToDouble(10000000 * (new_.DiskTransfersPersec - old.DiskTransfersPersec) / time_delta);
+            usage.DiskTransfersPersec = 10000000 * (new_.DiskTransfersPersec - old.DiskTransfersPersec) / time_delta;
             if (Double.IsNaN(usage.DiskTransfersPersec))
                 usage.DiskTransfersPersec = 0;
-            usage.DiskWriteBytesPersec = Convert.ToDouble(10000000 * (new_.DiskWriteBytesPersec - old.DiskWriteBytesPersec) / time_delta);
+            usage.DiskWriteBytesPersec = 10000000 * (new_.DiskWriteBytesPersec - old.DiskWriteBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskWriteBytesPersec))
                 usage.DiskWriteBytesPersec = 0;
-            usage.DiskWritesPersec = Convert.ToDouble(10000000 * (new_.DiskWritesPersec - old.DiskWritesPersec) / time_delta);
+            usage.DiskWritesPersec = 10000000 * (new_.DiskWritesPersec - old.DiskWritesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskWritesPersec))
                 usage.DiskWritesPersec = 0;
 

@@ -71,11 +71,7 @@ namespace galvozo
                     while (!p.StandardOutput.EndOfStream)
                         strout = p.StandardOutput.ReadToEnd();
 
-                    byte[] buffer1 = Encoding.UTF8.GetBytes(strout);
-                    byte[] buffer2 = Compress(buffer1);
-                    String output = Convert.ToBase64String(buffer2);
-
-                    result.Output = output;
+                    result.Output = Convert.ToBase64String(Compress(Encoding.UTF8.GetBytes(strout)));
                     result.Description = cmd_list[i].Replace("\"", "");
                     p.Close();
                     PerfInfoList.Add(result);
