@@ -154,22 +154,22 @@ namespace galvozo
             if (Double.IsNaN(usage.PercentFreeSpace))
                 usage.PercentFreeSpace = 0;
 
-            usage.DiskBytesPersec = 10000000 * (new_.DiskBytesPersec - old.DiskBytesPersec) / time_delta;
+            usage.DiskBytesPersec = TimeSpan.TicksPerSecond * (new_.DiskBytesPersec - old.DiskBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskBytesPersec))
                 usage.DiskBytesPersec = 0;
-            usage.DiskReadBytesPersec = 10000000 * (new_.DiskReadBytesPersec - old.DiskReadBytesPersec) / time_delta;
+            usage.DiskReadBytesPersec = TimeSpan.TicksPerSecond * (new_.DiskReadBytesPersec - old.DiskReadBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskReadBytesPersec))
                 usage.DiskReadBytesPersec = 0;
-            usage.DiskReadsPersec = 10000000 * (new_.DiskReadsPersec - old.DiskReadsPersec) / time_delta;
+            usage.DiskReadsPersec = TimeSpan.TicksPerSecond * (new_.DiskReadsPersec - old.DiskReadsPersec) / time_delta;
             if (Double.IsNaN(usage.DiskReadsPersec))
                 usage.DiskReadsPersec = 0;
-            usage.DiskTransfersPersec = 10000000 * (new_.DiskTransfersPersec - old.DiskTransfersPersec) / time_delta;
+            usage.DiskTransfersPersec = TimeSpan.TicksPerSecond * (new_.DiskTransfersPersec - old.DiskTransfersPersec) / time_delta;
             if (Double.IsNaN(usage.DiskTransfersPersec))
                 usage.DiskTransfersPersec = 0;
-            usage.DiskWriteBytesPersec = 10000000 * (new_.DiskWriteBytesPersec - old.DiskWriteBytesPersec) / time_delta;
+            usage.DiskWriteBytesPersec = TimeSpan.TicksPerSecond * (new_.DiskWriteBytesPersec - old.DiskWriteBytesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskWriteBytesPersec))
                 usage.DiskWriteBytesPersec = 0;
-            usage.DiskWritesPersec = 10000000 * (new_.DiskWritesPersec - old.DiskWritesPersec) / time_delta;
+            usage.DiskWritesPersec = TimeSpan.TicksPerSecond * (new_.DiskWritesPersec - old.DiskWritesPersec) / time_delta;
             if (Double.IsNaN(usage.DiskWritesPersec))
                 usage.DiskWritesPersec = 0;
 

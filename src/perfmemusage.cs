@@ -134,19 +134,19 @@ namespace galvozo
             // Samples taken at the same time give no rate: like 0/0, each is reported as 0.
             if (time_delta == 0)
                 time_delta = Double.NaN;
-            PerfMemUsageStr.PageFaultsPersec = 10000000 * (new_.PageFaultsPersec - old.PageFaultsPersec) / time_delta;
+            PerfMemUsageStr.PageFaultsPersec = TimeSpan.TicksPerSecond * (new_.PageFaultsPersec - old.PageFaultsPersec) / time_delta;
             if (Double.IsNaN(PerfMemUsageStr.PageFaultsPersec))
                 PerfMemUsageStr.PageFaultsPersec = 0;
-            PerfMemUsageStr.PageReadsPersec = 10000000 * (new_.PageReadsPersec - old.PageReadsPersec) / time_delta;
+            PerfMemUsageStr.PageReadsPersec = TimeSpan.TicksPerSecond * (new_.PageReadsPersec - old.PageReadsPersec) / time_delta;
             if (Double.IsNaN(PerfMemUsageStr.PageReadsPersec))
                 PerfMemUsageStr.PageReadsPersec = 0;
-            PerfMemUsageStr.CacheFaultsPersec = 10000000 * (new_.CacheFaultsPersec - old.CacheFaultsPersec) / time_delta;
+            PerfMemUsageStr.CacheFaultsPersec = TimeSpan.TicksPerSecond * (new_.CacheFaultsPersec - old.CacheFaultsPersec) / time_delta;
             if (Double.IsNaN(PerfMemUsageStr.CacheFaultsPersec))
                 PerfMemUsageStr.CacheFaultsPersec = 0;
-            PerfMemUsageStr.TransitionFaultsPersec = 10000000 * (new_.TransitionFaultsPersec - old.TransitionFaultsPersec) / time_delta;
+            PerfMemUsageStr.TransitionFaultsPersec = TimeSpan.TicksPerSecond * (new_.TransitionFaultsPersec - old.TransitionFaultsPersec) / time_delta;
             if (Double.IsNaN(PerfMemUsageStr.TransitionFaultsPersec))
                 PerfMemUsageStr.TransitionFaultsPersec = 0;
-            PerfMemUsageStr.WriteCopiesPersec = 10000000 * (new_.WriteCopiesPersec - old.WriteCopiesPersec) / time_delta;
+            PerfMemUsageStr.WriteCopiesPersec = TimeSpan.TicksPerSecond * (new_.WriteCopiesPersec - old.WriteCopiesPersec) / time_delta;
             if (Double.IsNaN(PerfMemUsageStr.WriteCopiesPersec))
                 PerfMemUsageStr.WriteCopiesPersec = 0;
         }
